@@ -51,7 +51,7 @@ internal void BuildEvent(StartRoom room) {
  // Removing the room's own spawn points leaves the venue arrivals as the only ones.
  foreach(var point in room.GetComponentsInChildren<SpawnPoint>(true)) Destroy(point);
  foreach(var p in hall.Arrivals) { var arrival=new GameObject("Cabaret guest arrival"); arrival.transform.SetParent(hall.Root.transform,false); arrival.transform.localPosition=p; arrival.AddComponent<SpawnPoint>(); }
- hall.SetVisible(true); inside=true; lastFestival=-1; toastStart=-1; toastResultUntil=0; arrivalHintUntil=Time.unscaledTime+10; Physics.SyncTransforms(); }
+ hall.SetVisible(true); post.Visit(); inside=true; lastFestival=-1; toastStart=-1; toastResultUntil=0; arrivalHintUntil=Time.unscaledTime+10; Physics.SyncTransforms(); }
 
 /// <summary>
 /// Arrivals are shared out by actor number, e.g. actor 1 gets arrival 0 and, with 4 arrivals, actor

@@ -210,5 +210,51 @@ namespace StarlightCabaret {
     if(!c.transform.IsChildOf(pc.transform)&&!c.transform.IsChildOf(PlayerAvatar.instance.transform))return false;
    return true;
   }
+  /// <summary>
+  /// Platform buttons call the train. Beside the standing carriage a press claims a berth, boarded
+  /// online once the room reads this actor back, as with the chairs. Riding, the key is the lever:
+  /// held .45 s it brakes or departs, a shorter tap steps off a standing train.
+  /// </summary>
+  public bool Use(PlayerController pc,bool cursor,bool pressed,KeyCode key,out string hint){
+   hint="";Room room=Current;float now=Time.unscaledTime;
+   // Leaving the room, losing the player or losing the berth ends the claim.
+   if(berth>=0&&(claimRoom!=room||rider!=pc||riding&&room!=null&&(room.CustomProperties[Slot(berth)] as int?)!=actor))Release();
+   Vector3 pos=pc.rb.position-origin,coach=track.At(CoachPosition);bool standing=Mathf.Abs(Speed)<.05f;
+   if(berth<0){
+    // Bases, not the animated buttons, so a push does not move the spot.
+    for(int i=0;i<platformButtons.Length;i++)if(Vector3.Distance(pos,buttonBases[i])<1.4f){
+     hint=now<showOrderUntil?order:key+"   Press "+platformButtons[i].name.Replace("Express platform button ","")+"   •   Call the train";
+     if(pressed){buttonTimes[i]=now;Request(Ends[i]);}return true;
+    }
+    // Boarding is offered within 3 m of the carriage centre on the ground, while the train stands.
+    if(!standing||new Vector2(pos.x-coach.x,pos.z-coach.z).magnitude>=3f)return false;
+    int free=-1;for(int i=Berths.Length-1;i>=0;i--)if(room==null||room.CustomProperties[Slot(i)] is 0)free=i;
+    if(free<0){hint="The carriage is full";return true;}
+    hint=key+"   Board the carriage";
+    // A lost race leaves the berth to its winner. The claim waits 4 s for the room to read it back.
+    int self=room==null?1:PhotonNetwork.LocalPlayer.ActorNumber;
+    if(!pressed||room!=null&&!Change(room,Slot(free),0,self))return true;
+    berth=free;actor=self;claimRoom=room;rider=pc;claimUntil=now+4f;
+   }
+   if(!riding){
+    int owner=room==null?actor:(room.CustomProperties[Slot(berth)] as int?).GetValueOrDefault();
+    if(owner!=actor){if(owner!=0||now>=claimUntil)Release();hint="Boarding the carriage…";return true;}
+    // Body height above the collider bottom, as the chairs take it, so the feet land on the berth.
+    footHeight=pc.col&&pc.col.enabled?Mathf.Clamp(pc.rb.position.y-pc.col.bounds.min.y,0f,1.25f):.05f;
+    riding=true;pressed=false;travel(RiderPoint(),Quaternion.LookRotation(track.Heading(CoachPosition)));
+   }
+   if(pressed){pendingThrottle=true;throttlePressed=now;}
+   if(pendingThrottle){
+    if(cursor&&Input.GetKey(key)){if(now-throttlePressed>=.45f){pendingThrottle=false;if(standing)DepartFor(Departure);else Request(0);}}
+    else{pendingThrottle=false;
+     // A tap steps off a standing train, 1.6 m out on a clear side of the carriage, at track height.
+     if(standing){Quaternion frame=track.Frame(CoachPosition);foreach(float side in new[]{1.6f,-1.6f}){Vector3 floor=origin+coach+frame*(Vector3.right*side);
+      if(ClearAisle(pc,floor)){Release();travel(floor+Vector3.up*footHeight,Quaternion.Euler(0,pc.transform.eulerAngles.y,0));return true;}}
+      order="The aisle is occupied";showOrderUntil=now+1.4f;}
+    }
+   }
+   hint=now<showOrderUntil?order:standing?"Hold "+key+"   "+(Departure<0?"Depart on the circuit via Frost Halt":"Depart for Cabaret")+"   •   Tap "+key+"   Step off":"Hold "+key+"   Brake";
+   return true;
+  }
  }
 }
