@@ -56,6 +56,8 @@ namespace UnityEngine
                 copy.gameObject = go; copy.awoken = copy.started = false; live.Add(copy);
                 go.components.Add(copy);
                 if (copy is MonoBehaviour m) Engine.behaviours.Add(m);
+                if (copy is Collider collider) Physics.colliders.Add(collider);
+                if (copy is Rigidbody body) Physics.bodies.Add(body);
             }
             foreach (Transform child in s.children.ToArray()) Clone(child.gameObject, t);
             go.SetActive(source.activeSelf);
