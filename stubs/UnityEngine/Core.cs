@@ -103,7 +103,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault(c => (c as Object));
         public T[] GetComponents<T>() => components.OfType<T>().Where(c => (c as Object)).ToArray();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var found = new List<T>();
@@ -135,13 +134,7 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t; t = t.parent) { var c = t.GetComponent<T>(); if (c != null) return c; }
-            return default;
-        }
         internal override void Destroyed()
         {
             if (this is MonoBehaviour m && awoken) Engine.Send(m, "OnDestroy");
@@ -163,7 +156,7 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
-    public class Transform : Component, System.Collections.IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform parentTransform;
@@ -172,9 +165,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => parentTransform; set => SetParent(value); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public System.Collections.IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public Transform Find(string path)
         {
             Transform t = this;
@@ -214,8 +204,6 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(localRotation) * ((parent ? parent.InverseTransformPoint(p) : p) - localPosition);
             return new Vector3(local.x / localScale.x, local.y / localScale.y, local.z / localScale.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 position
         {
             get => parent ? parent.TransformPoint(localPosition) : localPosition;
@@ -228,12 +216,10 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parent ? Vector3.Scale(parent.lossyScale, localScale) : localScale;
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
     }
 
     public static class Time
@@ -257,14 +243,13 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         // Host side: a pressed key is held until released and reads as down during the next frame.
         public static void Press(KeyCode key) { if (held.Add(key)) down.Add(key); }
-        public static void Release(KeyCode key) { if (held.Remove(key)) up.Add(key); }
-        internal static void EndFrame() { down.Clear(); up.Clear(); }
+        public static void Release(KeyCode key) => held.Remove(key);
+        internal static void EndFrame() => down.Clear();
         internal static void Reset() { held.Clear(); EndFrame(); }
     }
 
@@ -378,7 +363,6 @@ namespace UnityEngine.SceneManagement
     {
         static Scene active;
         public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
-        public static Scene GetActiveScene() => active;
         // The scene becomes active at once and activeSceneChanged is raised.
         public static void LoadScene(string name)
         {

@@ -26,7 +26,6 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule { system = this };
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule { system = this };
         public int particleCount { get { particles.RemoveAll(p => Time.time - p.born >= startLifetime.constant); return particles.Count; } }
-        public bool isEmitting => emitting;
 
         public void Play() => emitting = true;
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)

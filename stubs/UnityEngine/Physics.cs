@@ -58,7 +58,6 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
         public float distance;
         public Collider collider;
         public Transform transform => collider ? collider.transform : null;
@@ -70,7 +69,6 @@ namespace UnityEngine
         public bool isTrigger;
         public Collider() => Physics.colliders.Add(this);
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public sealed class BoxCollider : Collider
@@ -139,7 +137,7 @@ namespace UnityEngine
                 if (box.Raycast(ray, out float d) && d <= best)
                 {
                     best = d;
-                    hitInfo = new RaycastHit { collider = box, distance = d, point = ray.GetPoint(d), normal = -ray.direction };
+                    hitInfo = new RaycastHit { collider = box, distance = d };
                 }
             return hitInfo.collider;
         }

@@ -111,7 +111,6 @@ namespace UnityEngine
             set { while (submeshes.Count < value) submeshes.Add(Array.Empty<int>()); submeshes.RemoveRange(value, submeshes.Count - value); }
         }
         public int[] triangles { get => submeshes.SelectMany(t => t).ToArray(); set { subMeshCount = 1; SetTriangles(value, 0); } }
-        public int[] GetTriangles(int submesh) => submeshes[submesh].ToArray();
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
         {
             if (triangles.Any(i => i < 0 || i >= vertices.Length)) throw new ArgumentException("Mesh.SetTriangles: an index is out of bounds.");
