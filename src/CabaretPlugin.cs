@@ -16,7 +16,8 @@ namespace StarlightCabaret
 public sealed class CabaretPlugin:BaseUnityPlugin
 {
  /// <summary>
- /// Every synced room property key starts with this prefix, so a reset can find and clear them all.
+ /// The gift, stage light and festival keys start with this prefix. The other parts use their own prefixes
+ /// under "StarlightCabaret.", which is what BeginVisit clears.
  /// </summary>
  const string Prefix="StarlightCabaret.v1.";
  internal static CabaretPlugin Active;
