@@ -13,7 +13,7 @@ namespace StarlightCabaret
         static Level venue;
 
         public static bool Selected =>
-            (bool)venue && (bool)RunManager.instance && RunManager.instance.levelCurrent == venue;
+            venue && RunManager.instance && RunManager.instance.levelCurrent == venue;
         public static bool Host => SemiFunc.IsMasterClientOrSingleplayer();
 
         internal static void Register(RunManager manager)
@@ -21,7 +21,7 @@ namespace StarlightCabaret
             if (!manager || manager != RunManager.instance || manager.levels == null)
                 return;
             // Repeated Awake or join calls must not add a second copy.
-            if ((bool)venue && manager.levels.Contains(venue))
+            if (venue && manager.levels.Contains(venue))
                 return;
 
             // A start room is required, because the show is built from StartRoom.Start.
