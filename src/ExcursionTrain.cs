@@ -31,7 +31,7 @@ namespace StarlightCabaret {
   public float DistanceSince(float previous) => track.Delta(previous, progress);
 
   readonly ScenicTrack track;
-  float progress, showOrderUntil; readonly Rigidbody body, coachBody; readonly Transform controller; readonly Vector3 origin; readonly System.Action<Vector3,Quaternion> travel; bool simulating, riding, pendingThrottle;
+  float progress, showOrderUntil; readonly Rigidbody body, coachBody; readonly Transform reverser; readonly Vector3 origin; readonly System.Action<Vector3,Quaternion> travel; bool simulating, riding, pendingThrottle;
   /// <summary>
   /// The carriage trails the engine by Wheelbase along the track, wrapped around the loop.
   /// </summary>
@@ -62,20 +62,20 @@ namespace StarlightCabaret {
 
   public ExcursionTrain(VenueModel hall, System.Action<Vector3,Quaternion> travel) {
     this.travel = travel;
-    Transform rail = hall.Root.transform; origin = rail.position;
+    Transform root = hall.Root.transform; origin = root.position;
     track = new(hall.ExpressPath, hall.ExpressSouthIndex);
-    GameObject train = new GameObject("Noel Express rigidbody"); train.transform.SetParent(rail, false); train.transform.localPosition = track.At(0);
-    rail.Find("Excursion engine").SetParent(train.transform, true);
-    GameObject coach = new GameObject("Guided passenger carriage"); coach.transform.SetParent(rail, false); coach.transform.localPosition = track.At(-Wheelbase);
-    rail.Find("Excursion carriage").SetParent(coach.transform, true);
+    GameObject train = new GameObject("Noel Express rigidbody"); train.transform.SetParent(root, false); train.transform.localPosition = track.At(0);
+    root.Find("Excursion engine").SetParent(train.transform, true);
+    GameObject coach = new GameObject("Guided passenger carriage"); coach.transform.SetParent(root, false); coach.transform.localPosition = track.At(-Wheelbase);
+    root.Find("Excursion carriage").SetParent(coach.transform, true);
     coachBody = coach.AddComponent<Rigidbody>();
     coachBody.isKinematic = true; coachBody.interpolation = RigidbodyInterpolation.Interpolate;
-    Transform lamp = rail.Find("Express headlamp"); lamp.SetParent(train.transform, true); lamp.localRotation = Quaternion.Euler(8,180,0);
+    Transform lamp = root.Find("Express headlamp"); lamp.SetParent(train.transform, true); lamp.localRotation = Quaternion.Euler(8,180,0);
     Light light = lamp.GetComponent<Light>(); light.type=LightType.Spot; light.spotAngle=52;
-    platformButtons[0] = rail.Find("Express platform button NOEL EXPRESS"); platformButtons[1] = rail.Find("Express platform button FROST HALT");
+    platformButtons[0] = root.Find("Express platform button NOEL EXPRESS"); platformButtons[1] = root.Find("Express platform button FROST HALT");
     for (int i=0;i<platformButtons.Length;i++) buttonBases[i]=platformButtons[i].localPosition;
-    controller = rail.Find("Express reverser handle"); controller.SetParent(train.transform, true);
-    rail.Find("Express reverser pedestal").SetParent(train.transform, true);
+    reverser = root.Find("Express reverser handle"); reverser.SetParent(train.transform, true);
+    root.Find("Express reverser pedestal").SetParent(train.transform, true);
     body = train.AddComponent<Rigidbody>();
     body.mass = 2400; body.useGravity = false; body.isKinematic = true; body.constraints = RigidbodyConstraints.FreezeRotation; body.interpolation = RigidbodyInterpolation.Interpolate;
     train.AddComponent<TrainSounds>();
@@ -126,14 +126,14 @@ namespace StarlightCabaret {
   }
   public void FixedStep() {
     Room room = Current; bool master = room == null || PhotonNetwork.IsMasterClient;
-    int[] snap = (room?.CustomProperties[Snapshot]) as int[]; bool initial = snap != null && snap.Length == 4;
+    int[] snap = room?.CustomProperties[Snapshot] as int[]; bool hasSnapshot = snap != null && snap.Length == 4;
     float dt = Time.fixedDeltaTime;
     if (master) {
      // On becoming host, the train resumes from the last snapshot. A NaN lastSent forces an
      // immediate publish.
      if (!simulating) {
       body.isKinematic = false; body.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
-      if (initial) { progress = track.Wrap(snap[1] * .001f); body.position = origin + track.At(progress); body.linearVelocity = track.Heading(progress) * (snap[2] * .001f); }
+      if (hasSnapshot) { progress = track.Wrap(snap[1] * .001f); body.position = origin + track.At(progress); body.linearVelocity = track.Heading(progress) * (snap[2] * .001f); }
 	      lastSent = float.NaN;
 	     }
 	     // Projection starts from the previous progress, so the nearest track point stays local.
@@ -164,7 +164,7 @@ namespace StarlightCabaret {
     } else {
      // A client that loses host status returns to kinematic and follows snapshots.
      if (simulating) { body.collisionDetectionMode = CollisionDetectionMode.Discrete; body.isKinematic = true; }
-     if (initial) {
+     if (hasSnapshot) {
       // Age is clamped to 0–.3 s. A stale or missing timestamp gives .3, which zeroes remoteSpeed.
       float age = Mathf.Clamp(PostRules.Age(PhotonNetwork.ServerTimestamp, snap[0]),0,.3f);
       remoteSpeed = age < .3f ? snap[2] * .001f : 0;
@@ -187,7 +187,7 @@ namespace StarlightCabaret {
 	    }
 	    int lever=room==null?soloDirection:(room.CustomProperties[Command] as int?).GetValueOrDefault();
 	    // Only the sign matters, so TourViaFrost (-2) tilts the lever like -1.
-	    controller.localRotation=Quaternion.Euler(Math.Sign(lever)*31,0,0);
+	    reverser.localRotation=Quaternion.Euler(Math.Sign(lever)*31,0,0);
     // Updated last, so the next step can detect a change of host.
     simulating = master;
     if (riding && rider && rider.rb && rider.isActiveAndEnabled) {
@@ -205,8 +205,8 @@ namespace StarlightCabaret {
   /// </summary>
   public void Release() { if (berth >= 0 && claimRoom != null && claimRoom == Current) Change(claimRoom,Slot(berth),actor,0); berth = -1; riding = false; pendingThrottle = false; rider = null; claimRoom = null; }
   bool ClearAisle(PlayerController pc,Vector3 floor){
-   // The ~4 mask excludes layer 2. The capsule spans .39–1.39 m above the floor.
-   foreach(var c in Physics.OverlapCapsule(floor+Vector3.up*.39f,floor+Vector3.up*1.39f,.30f,~4,QueryTriggerInteraction.Ignore))
+   // The mask excludes the Ignore Raycast layer. The capsule spans .39–1.39 m above the floor.
+   foreach(var c in Physics.OverlapCapsule(floor+Vector3.up*.39f,floor+Vector3.up*1.39f,.30f,~Physics.IgnoreRaycastLayer,QueryTriggerInteraction.Ignore))
     if(!c.transform.IsChildOf(pc.transform)&&!c.transform.IsChildOf(PlayerAvatar.instance.transform))return false;
    return true;
   }
