@@ -103,7 +103,7 @@ namespace StarlightCabaret {
     hint=key+"   "+Labels[i];if(pressed){if(Read(i)==0)Write(i,1,0);Say(Evidence[i]);}return true;
    }
    if(Vector3.Distance(pos,hall.Telescope)<1.9f){
-    int b=Read(5),next=((b+1)%Bearings.Length);bool busy=PostRules.Age(Clock,Read(6))<8.2f;
+    int b=Read(5),next=(b+1)%Bearings.Length;bool busy=PostRules.Age(Clock,Read(6))<8.2f;
     hint=busy?"Meteor watch   •   Look north through the glass or from the garden":
      key+"   Turn telescope to "+Bearings[next];
     // Turning to Comet also stamps key 6, which starts the shower. The bearing compare-and-set
@@ -118,10 +118,10 @@ namespace StarlightCabaret {
    if(picked<0)return false;
    int progress=Read(3);
    if(progress==3){
-    int start=Read(4),age=Clock;
-    hint=PostRules.Age(age,start)<7? "The clockwork carousel is playing":key+"   Wind the music box again";
+    int start=Read(4),now=Clock;
+    hint=PostRules.Age(now,start)<7? "The clockwork carousel is playing":key+"   Wind the music box again";
     // Rewinding is allowed only 7 s after the last start, which is past the 6.17 s tune.
-    if(pressed&&PostRules.Age(age,start)>=7)Write(4,age==0?1:age,start);return true;
+    if(pressed&&PostRules.Age(now,start)>=7)Write(4,now==0?1:now,start);return true;
    }
    if(Read(0)+Read(1)+Read(2)<3){hint="Three missing dispatches   •   Search the archive, sleigh and star atlas";return true;}
    hint=key+"   Stamp "+Buttons[picked]+"   •   "+new[]{"Dawn","Noon","Midnight"}[progress]+" dispatch";
