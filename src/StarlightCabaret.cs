@@ -239,12 +239,7 @@ namespace StarlightCabaret
             // Attach decorations to the rigidbody that carries the engine.
             engine = transform.Find("Noel Express rigidbody");
             var carriage = transform.Find("Guided passenger carriage");
-            var decorations = new[]
-            {
-                "Express fitted chassis",
-                "Express wreath and lamps"
-            };
-            foreach (var name in decorations)
+            foreach (var name in new[] { "Express fitted chassis", "Express wreath and lamps" })
                 transform.Find(name).SetParent(engine, true);
             foreach (var name in new[] { "Express coach fairy lights", "Express carriage lantern" })
                 transform.Find(name).SetParent(carriage, true);
@@ -329,10 +324,10 @@ namespace StarlightCabaret
                 return;
 
             // Steam is emitted from above the chimney of the engine.
-            var fork = new GameObject("Chimney exhaust");
-            fork.transform.SetParent(engine, false);
-            fork.transform.localPosition = new Vector3(0f, 3.39f, -1.29f);
-            steam = fork.AddComponent<ParticleSystem>();
+            var chimney = new GameObject("Chimney exhaust");
+            chimney.transform.SetParent(engine, false);
+            chimney.transform.localPosition = new Vector3(0f, 3.39f, -1.29f);
+            steam = chimney.AddComponent<ParticleSystem>();
             // A new particle system starts playing at once; stopping and clearing it first keeps
             // default particles from appearing.
             steam.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -398,9 +393,9 @@ namespace StarlightCabaret
             // The texture is made unreadable after upload, so it cannot be written again.
             steamTexture.Apply(false, true);
             steamMaterial = new Material(shader) { mainTexture = steamTexture };
-            var rendererEmission = fork.GetComponent<ParticleSystemRenderer>();
-            rendererEmission.sharedMaterial = steamMaterial;
-            rendererEmission.renderMode = ParticleSystemRenderMode.Billboard;
+            var steamRenderer = chimney.GetComponent<ParticleSystemRenderer>();
+            steamRenderer.sharedMaterial = steamMaterial;
+            steamRenderer.renderMode = ParticleSystemRenderMode.Billboard;
             steam.Play();
         }
 
@@ -451,9 +446,9 @@ namespace StarlightCabaret
             for (var bellIndex = 0; bellIndex < bells.Length; bellIndex++)
             {
                 // Ring once when the moving engine comes near a bell.
-                var distance = (engine.position - bells[bellIndex].position).sqrMagnitude;
+                var squaredDistance = (engine.position - bells[bellIndex].position).sqrMagnitude;
                 // Within about 8.66 units of the bell.
-                var near = distance < 75f;
+                var near = squaredDistance < 75f;
                 // Rings only on entering the zone while moving; approaching tracks every frame, so
                 // standing inside does not ring again.
                 if (near && !approaching[bellIndex] && Mathf.Abs(moved) > 0.001f)
