@@ -53,9 +53,9 @@ namespace StarlightCabaret {
 		}
 		public bool Target(PlayerController pc, bool pressed, KeyCode key, out string hint) {
 			hint = "";
-			Vector3 cabin = pc.rb.position - hall.Root.transform.position;
+			Vector3 local = pc.rb.position - hall.Root.transform.position;
 			// Only acts within 7.6 of the hall root on X/Z and at most 3 above it.
-			if (Mathf.Abs(cabin.x) > 7.6f || Mathf.Abs(cabin.z) > 7.6f || cabin.y > 3f)
+			if (Mathf.Abs(local.x) > 7.6f || Mathf.Abs(local.z) > 7.6f || local.y > 3f)
 				return false;
 			Camera camera = Camera.main;
 			if (!camera || !Physics.Raycast(camera.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0)), out RaycastHit view, 2.45f,
@@ -177,9 +177,9 @@ namespace StarlightCabaret {
 			return true;
 		}
 		bool ClearFloor(Vector3 floor, PlayerController pc) {
-			Vector3 cabin = floor - hall.Root.transform.position;
+			Vector3 local = floor - hall.Root.transform.position;
 			// Tighter than the 7.6 used for targeting, keeping a standing spot inside the hall.
-			if (Mathf.Abs(cabin.x) > 7.12f || Mathf.Abs(cabin.z) > 7.12f)
+			if (Mathf.Abs(local.x) > 7.12f || Mathf.Abs(local.z) > 7.12f)
 				return false;
 			Transform own = PlayerAvatar.instance.transform;
 			// The capsule spans 0.04 to 1.78 above the floor spot, so the floor itself is not hit.
