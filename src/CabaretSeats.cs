@@ -93,9 +93,7 @@ namespace StarlightCabaret {
 		void Sit(PlayerController pc) {
 			Transform chair = hall.Seats[selected];
 			approach = pc.rb.position;
-			// Height of the body position above the collider bottom, clamped to 0..1.25. It lifts
-			// seat and stand spots so the feet, not the centre, land on them.
-			footOffset = pc.col && pc.col.enabled ? Mathf.Clamp(approach.y - pc.col.bounds.min.y, 0f, 1.25f) : 0.05f;
+			footOffset = FootOffset(pc);
 			Quaternion facing = Quaternion.LookRotation(-chair.forward, Vector3.up);
 			Vector3 rest = chair.position - chair.forward * 0.11f + Vector3.up * (0.51f + footOffset);
 			travel(rest, facing);
@@ -109,6 +107,12 @@ namespace StarlightCabaret {
 			seatedBody.constraints |= locked;
 			Hold(pc);
 		}
+		/// <summary>
+		/// Height of the body position above the collider bottom, clamped to 0..1.25. It lifts
+		/// seat, berth and stand spots so the feet, not the centre, land on them.
+		/// </summary>
+		internal static float FootOffset(PlayerController pc) =>
+			pc.col && pc.col.enabled ? Mathf.Clamp(pc.rb.position.y - pc.col.bounds.min.y, 0f, 1.25f) : 0.05f;
 		/// <summary>
 		/// Reapplied every seated tick; the short 0.15 values lapse once Tick stops calling it.
 		/// </summary>

@@ -239,8 +239,7 @@ namespace StarlightCabaret {
    if(!riding){
     int owner=room==null?actor:(room.CustomProperties[Slot(berth)] as int?).GetValueOrDefault();
     if(owner!=actor){if(owner!=0||now>=claimUntil)Release();hint="Boarding the carriage…";return true;}
-    // Body height above the collider bottom, as the chairs take it, so the feet land on the berth.
-    footHeight=pc.col&&pc.col.enabled?Mathf.Clamp(pc.rb.position.y-pc.col.bounds.min.y,0f,1.25f):.05f;
+    footHeight=CabaretSeats.FootOffset(pc);
     riding=true;pressed=false;travel(RiderPoint(),Quaternion.LookRotation(track.Heading(CoachPosition)));
    }
    if(pressed){pendingThrottle=true;throttlePressed=now;}
